@@ -215,6 +215,9 @@ namespace MTRTroubleshooter
             this.progressBar.Height = 4;
             this.progressBar.Visible = false;
 
+            // The panel gets the window's width before its right-anchored buttons are added, so
+            // that they keep their distance from its right edge once it is docked.
+            topHeaderPanel.Width = this.ClientSize.Width;
             topHeaderPanel.Controls.Add(lblAppTitle);
             topHeaderPanel.Controls.Add(lblSubTitle);
             topHeaderPanel.Controls.Add(lblEnv);
@@ -479,6 +482,8 @@ namespace MTRTroubleshooter
             lblAuditStats.Location = new Point(620, 30);
             lblAuditStats.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
+            // As in the window's header, the width comes first so the right anchor holds.
+            auditHeader.Width = this.ClientSize.Width;
             auditHeader.Controls.Add(lblAuditTitle);
             auditHeader.Controls.Add(lblAuditVerdict);
             auditHeader.Controls.Add(lblAuditStats);

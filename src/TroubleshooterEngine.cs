@@ -2010,7 +2010,9 @@ namespace MTRTroubleshooter
                         }
                     }
 
-                    // Specific Pro Management and Microsoft Rooms CA Inspections / MITM Detection
+                    // Specific Pro Management and Microsoft Rooms CA Inspections / MITM Detection.
+                    // The issuer is needed now: the handshake has not finished setting it yet.
+                    if (certificate != null) res.SslIssuer = certificate.Issuer;
                     InspectMitmCertificate(res);
 
                     // Returning true lets the handshake finish even when policy errors exist. The
