@@ -107,8 +107,8 @@ namespace MTRTroubleshooter.Tests
     }
 
     /// <summary>
-    /// Drives MainForm as the program starts it: on a UI thread of its own, with the steps run on
-    /// that thread once the window is shown.
+    /// Drives MainForm as the program opens it, on the one UI thread the tests share, with the
+    /// steps run on that thread once the window is shown.
     /// </summary>
     internal static class Ui
     {
@@ -173,7 +173,7 @@ namespace MTRTroubleshooter.Tests
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (!condition())
             {
-                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the window; status: " + string.Join(" / ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + (f is MainForm ? Get<Label>(f, "lblStatus").Text : f.Text))));
+                Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the window");
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
