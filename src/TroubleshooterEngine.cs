@@ -926,7 +926,8 @@ namespace MTRTroubleshooter
                 ? detectedPrimaryVersion 
                 : ((!string.IsNullOrEmpty(audit.MsiVersion) && audit.MsiVersion != "Not Found") ? audit.MsiVersion : "Detected");
                 
-            report.SystemInfo.MtrAgentVersion = finalVer;
+            // An agent that is not installed keeps "Not Installed", which the dashboard reads.
+            if (audit.IsInstalled) report.SystemInfo.MtrAgentVersion = finalVer;
 
             detailsBuilder.AppendLine(string.Format("Processes Detected: {0}", audit.RunningProcessesFound.Count > 0 ? string.Join(", ", audit.RunningProcessesFound.ToArray()) : "None running"));
             detailsBuilder.AppendLine(string.Format("Services Detected:  {0}", audit.ServicesFound.Count > 0 ? string.Join(", ", audit.ServicesFound.ToArray()) : "None found"));

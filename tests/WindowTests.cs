@@ -19,6 +19,7 @@ namespace MTRTroubleshooter.Tests
                 Ui.Window(form =>
                 {
                     Assert.Equal("BLOCKERS", Ui.Get<Label>(form, "lblCardOverallVal").Text);
+                    Assert.Equal("Missing", Ui.Get<Label>(form, "lblCardAgentVal").Text);
                     Assert.StartsWith("Diagnostic Score: ", Ui.Get<Label>(form, "lblScore").Text);
                     Assert.Contains("[CRITICAL BLOCKER]", Ui.Get<RichTextBox>(form, "rtbIssuesSummary").Text);
 
