@@ -151,7 +151,7 @@ namespace MTRTroubleshooter
             b.AppendLine("      <div>");
             b.AppendLine("        <button class=\"filter-btn active\" onclick=\"filterChecks('all')\">All (" + report.Checks.Count + ")</button>");
             b.AppendLine("        <button class=\"filter-btn\" onclick=\"filterChecks('fail')\">Failures (" + report.FailCount + ")</button>");
-            b.AppendLine("        <button class=\"filter-btn\" onclick=\"filterChecks('warn')\">Warnings (" + report.WarningCount + ")</button>");
+            b.AppendLine("        <button class=\"filter-btn\" onclick=\"filterChecks('warning')\">Warnings (" + report.WarningCount + ")</button>");
             b.AppendLine("        <button class=\"filter-btn\" onclick=\"filterChecks('pass')\">Passed (" + report.PassCount + ")</button>");
             b.AppendLine("      </div>");
             b.AppendLine("    </div>");
@@ -426,9 +426,8 @@ namespace MTRTroubleshooter
             b.AppendLine("      event.target.classList.add('active');");
             b.AppendLine("      rows.forEach(function(row) {");
             // Matching is against the lower-cased CheckStatus name written into data-status, so
-            // the filter keys 'pass', 'warn' and 'fail' only hit rows whose enum names lower-case
-            // to exactly those strings. A Warning row's data-status is "warning", which the 'warn'
-            // button does not equal.
+            // the filter keys 'pass', 'warning' and 'fail' only hit rows whose enum names
+            // lower-case to exactly those strings.
             b.AppendLine("        if (status === 'all' || row.getAttribute('data-status') === status) {");
             b.AppendLine("          row.style.display = '';");
             b.AppendLine("        } else {");

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace MTRTroubleshooter
 {
@@ -256,20 +257,21 @@ namespace MTRTroubleshooter
         }
 
         /// <summary>
-        /// Escapes only backslash, double quote, CR, LF and tab. Null and empty both come back as
-        /// "", so a missing value is written as an empty JSON string rather than null. Other
-        /// control characters below 0x20 pass through unchanged.
+        /// Escapes backslash, double quote, CR, LF and tab, and writes other control characters
+        /// below 0x20 as \u escapes. Null and empty both come back as "", so a missing value is
+        /// written as an empty JSON string rather than null.
         /// </summary>
         private static string EscapeJson(string val)
         {
             if (string.IsNullOrEmpty(val)) return "";
             // Backslash must be replaced first. Otherwise the backslashes added for quotes and
             // newlines would be doubled again, turning \" into \\\" in the output.
-            return val.Replace("\\", "\\\\")
+            string escaped = val.Replace("\\", "\\\\")
                       .Replace("\"", "\\\"")
                       .Replace("\r", "\\r")
                       .Replace("\n", "\\n")
                       .Replace("\t", "\\t");
+            return Regex.Replace(escaped, "[\\x00-\\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
         }
     }
 }

@@ -46,6 +46,7 @@ namespace MTRTroubleshooter
         private RichTextBox rtbCheckDetails;
         private Button btnFilterAll, btnFilterFail, btnFilterWarn, btnFilterPass;
         private string currentFilter = "ALL";
+        private readonly Dictionary<Tuple<Font, bool>, Font> styledFonts = new Dictionary<Tuple<Font, bool>, Font>();
 
         // Profile Audit & NTP
         private TabPage tabAudit;
@@ -808,6 +809,8 @@ namespace MTRTroubleshooter
             b.Cursor = Cursors.Hand;
             b.Click += (s, e) =>
             {
+                // Like the Test button, a preset waits until the running test has finished.
+                if (!btnTestCustomUrl.Enabled) return;
                 txtCustomUrl.Text = targetUrl;
                 // The preset fills the box, then runs the same handler as the Test button, so
                 // presets go through the same trimming and blank check.
@@ -2087,13 +2090,13 @@ namespace MTRTroubleshooter
             lblBuildStatus.Text = "Status: Building MTR VM ISO (staging files and mastering image)...";
             lblBuildStatus.ForeColor = Color.OrangeRed;
 
-            RunPowerShellScriptAsync(scriptPath, args, () =>
+            RunPowerShellScriptAsync(scriptPath, args, exitCode =>
             {
                 btnBuildIso.Enabled = true;
                 btnDeployVm.Enabled = true;
-                // Success is judged only by the output file existing after the script ends, not by
-                // the exit code. An ISO left over from an earlier build also counts as success.
-                if (File.Exists(outputIso))
+                // Success needs both exit code 0 and the output file, so an ISO left over from an
+                // earlier build does not turn a failed script into a success.
+                if (exitCode == 0 && File.Exists(outputIso))
                 {
                     lblBuildStatus.Text = "Status: ISO Created Successfully!";
                     lblBuildStatus.ForeColor = Color.Green;
@@ -2139,7 +2142,7 @@ namespace MTRTroubleshooter
             lblBuildStatus.Text = $"Status: Provisioning Generation 2 Hyper-V VM '{vmName}'...";
             lblBuildStatus.ForeColor = Color.FromArgb(70, 78, 184);
 
-            RunPowerShellScriptAsync(deployScript, args, () =>
+            RunPowerShellScriptAsync(deployScript, args, exitCode =>
             {
                 btnBuildIso.Enabled = true;
                 btnDeployVm.Enabled = true;
@@ -2201,7 +2204,7 @@ namespace MTRTroubleshooter
         /// ISO terminal. onComplete is invoked on the UI thread once the process ends or the worker
         /// fails.
         /// </summary>
-        private void RunPowerShellScriptAsync(string scriptPath, string arguments, Action onComplete)
+        private void RunPowerShellScriptAsync(string scriptPath, string arguments, Action<int> onComplete)
         {
             // Each run clears the terminal first, so only one script's output is shown at a time.
             rtbIsoLog.Clear();
@@ -2269,12 +2272,14 @@ namespace MTRTroubleshooter
 
             worker.RunWorkerCompleted += (s, e) =>
             {
+                // Stays -1 when the script's exit code could not be read.
+                int exitCode = -1;
                 try
                 {
                     // Reading e.Result rethrows when DoWork threw, for example if powershell.exe
                     // could not start. The catch below then skips the exit-code message, and
                     // onComplete still runs. A null Result is reported as exit code 0.
-                    int exitCode = e.Result != null ? (int)e.Result : 0;
+                    exitCode = e.Result != null ? (int)e.Result : 0;
                     if (exitCode == 0)
                     {
                         AppendIsoLog("\n==================================================================================", Color.DarkGray);
@@ -2290,7 +2295,7 @@ namespace MTRTroubleshooter
                 // re-enabled.
                 if (onComplete != null)
                 {
-                    try { onComplete(); }
+                    try { onComplete(exitCode); }
                     catch { }
                 }
             };
@@ -2346,9 +2351,12 @@ namespace MTRTroubleshooter
             box.SelectionStart = box.TextLength;
             box.SelectionLength = 0;
             box.SelectionColor = color;
-            // A new Font is built for each call from the box's own font, so only the style
-            // changes.
-            box.SelectionFont = new Font(box.Font, bold ? FontStyle.Bold : FontStyle.Regular);
+            // The font is built once for each box font and weight from the box's own font, so only
+            // the style changes, and then reused for every later line.
+            var key = Tuple.Create(box.Font, bold);
+            Font font;
+            if (!styledFonts.TryGetValue(key, out font)) styledFonts[key] = font = new Font(box.Font, bold ? FontStyle.Bold : FontStyle.Regular);
+            box.SelectionFont = font;
             box.AppendText(text);
             box.SelectionColor = box.ForeColor;
         }

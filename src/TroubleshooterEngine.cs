@@ -1456,7 +1456,8 @@ namespace MTRTroubleshooter
             var msg = string.Format("Clock is accurately synchronized (Offset: {0:F2}s, Primary NTP: {1})", report.SystemInfo.ClockSkewSeconds, string.IsNullOrEmpty(ntp.PrimaryServerTested) ? "HTTP Reference" : ntp.PrimaryServerTested);
             var hint = "";
 
-            if (ntp.AllUdp123Blocked)
+            // A skew past 5 minutes from the HTTP reference is still critical when UDP 123 is blocked.
+            if (ntp.AllUdp123Blocked && Math.Abs(report.SystemInfo.ClockSkewSeconds) <= 300)
             {
                 status = CheckStatus.Warning;
                 msg = string.Format("All UDP Port 123 NTP queries failed (Outbound UDP 123 blocked by firewall!). HTTP Cloud Offset: {0:F2}s.", httpOffset);
@@ -1927,6 +1928,9 @@ namespace MTRTroubleshooter
             try
             {
                 NetworkStream netStream = tcp.GetStream();
+                // Like the connect, each handshake read is bounded, so a server that accepts the
+                // connection but never answers cannot hold the test forever.
+                netStream.ReadTimeout = 5000;
                 
                 bool leaveInner = false;
                 RemoteCertificateValidationCallback validateCallback = (sender, certificate, chain, sslPolicyErrors) =>

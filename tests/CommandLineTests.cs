@@ -93,7 +93,12 @@ namespace MTRTroubleshooter.Tests
                 var (code, output) = run.Exe("--cli", "--export-html", "r.html", "--export-json", "r.json", "--export-zip", "support");
                 Assert.Equal(2, code);
                 Assert.Contains("HTML Report saved to: " + Path.Combine(run.Dir, "r.html"), output);
-                Assert.Contains("Teams Rooms Pro Portal Registration Report", File.ReadAllText(Path.Combine(run.Dir, "r.html")));
+                string html = File.ReadAllText(Path.Combine(run.Dir, "r.html"));
+                Assert.Contains("Teams Rooms Pro Portal Registration Report", html);
+                // Each filter button shows as many rows as its count says.
+                foreach (Match button in Regex.Matches(html, @"filterChecks\('(\w+)'\)"">\w+ \((\d+)\)"))
+                    if (button.Groups[1].Value != "all")
+                        Assert.Equal(button.Groups[2].Value, Regex.Matches(html, "data-status=\"" + button.Groups[1].Value + "\"").Count.ToString());
 
                 var json = (System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(run.Dir, "r.json")));
                 Assert.Equal("Fail", json["overallStatus"]);
@@ -222,6 +227,16 @@ namespace MTRTroubleshooter.Tests
                     }
                     finally { server.Kill(); }
                 }
+
+                // A server that takes the connection and never answers fails the handshake in time.
+                var silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                try
+                {
+                    var (_, output) = run.Exe("--test-url", "https://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
+                    Assert.Contains("TLS Handshake:    FAILED", output);
+                }
+                finally { silent.Stop(); }
             }
         }
 

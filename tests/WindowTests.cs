@@ -207,6 +207,8 @@ namespace MTRTroubleshooter.Tests
                     Assert.Equal(new[] { @"ISO Builder script not found at C:\mtr\iso_builder" + Path.DirectorySeparatorChar + "Build-MTR-VM-ISO.ps1" }, Ui.Click(build, Ui.Press("OK")));
 
                     run.Write(@"C:\mtr\iso_builder" + Path.DirectorySeparatorChar + "Build-MTR-VM-ISO.ps1", "");
+                    // An ISO left from an earlier build does not make a failed build succeed.
+                    run.Write("out.iso", "");
                     Ui.Click(build);
                     Ui.WaitFor(() => build.Enabled);
                     string log = Ui.Get<RichTextBox>(form, "rtbIsoLog").Text;
