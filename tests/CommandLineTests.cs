@@ -96,7 +96,9 @@ namespace MTRTroubleshooter.Tests
                 string html = File.ReadAllText(Path.Combine(run.Dir, "r.html"));
                 Assert.Contains("Teams Rooms Pro Portal Registration Report", html);
                 // Each filter button shows as many rows as its count says.
-                foreach (Match button in Regex.Matches(html, @"filterChecks\('(\w+)'\)"">\w+ \((\d+)\)"))
+                var buttons = Regex.Matches(html, @"filterChecks\('(\w+)'\)"">\w+ \((\d+)\)");
+                Assert.Equal(4, buttons.Count);
+                foreach (Match button in buttons)
                     if (button.Groups[1].Value != "all")
                         Assert.Equal(button.Groups[2].Value, Regex.Matches(html, "data-status=\"" + button.Groups[1].Value + "\"").Count.ToString());
 
