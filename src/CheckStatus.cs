@@ -1,9 +1,3 @@
-using System.ServiceProcess;
-using System.Security.Principal;
-using System.Windows.Forms;
-using System.Management;
-using System.IO.Compression;
-
 namespace MTRTroubleshooter
 {
     /// <summary>
