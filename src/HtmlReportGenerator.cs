@@ -282,12 +282,12 @@ namespace MTRTroubleshooter
                 // An existing location is shown as installed if it has a version or if the agent
                 // operates anywhere; otherwise it is only "exists". Both counts are the number of
                 // detected files at that location.
-                string pbtyClass = scan.Exists ? (!string.IsNullOrEmpty(scan.VersionFound) || report.AgentAudit.IsOperating ? "<span class=\"badge badge-pass\">INSTALLED (" + scan.DetectedFiles.Count + " files)</span>" : "<span class=\"badge badge-warn\">EXISTS (" + scan.DetectedFiles.Count + " files)</span>") : "<span class=\"badge badge-info\">CLEAN</span>";
+                string statusBadge = scan.Exists ? (!string.IsNullOrEmpty(scan.VersionFound) || report.AgentAudit.IsOperating ? "<span class=\"badge badge-pass\">INSTALLED (" + scan.DetectedFiles.Count + " files)</span>" : "<span class=\"badge badge-warn\">EXISTS (" + scan.DetectedFiles.Count + " files)</span>") : "<span class=\"badge badge-info\">CLEAN</span>";
                 b.AppendLine("        <tr>");
                 b.AppendLine("          <td>" + EscapeHtml(scan.LocationType) + "</td>");
                 b.AppendLine("          <td><strong>" + EscapeHtml(scan.ProfileName) + "</strong></td>");
                 b.AppendLine("          <td><code>" + EscapeHtml(scan.PathChecked) + "</code></td>");
-                b.AppendLine("          <td>" + pbtyClass + "</td>");
+                b.AppendLine("          <td>" + statusBadge + "</td>");
                 b.AppendLine("        </tr>");
             }
             b.AppendLine("      </tbody>");

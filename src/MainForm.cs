@@ -2207,7 +2207,7 @@ namespace MTRTroubleshooter
         {
             // Each run clears the terminal first, so only one script's output is shown at a time.
             rtbIsoLog.Clear();
-            AppendIsoLog($">>> Launching PowerShell Engine...\n", Color.LightCyan);
+            AppendIsoLog(">>> Launching PowerShell Engine...\n", Color.LightCyan);
             AppendIsoLog($"Script: {scriptPath}\n", Color.Gray);
             AppendIsoLog($"Arguments: {arguments}\n", Color.Gray);
             AppendIsoLog("==================================================================================\n", Color.DarkGray);

@@ -304,8 +304,8 @@ namespace MTRTroubleshooter
             // The order of checks matters: operating beats installed, installed beats absent. The
             // remaining case, neither installed nor fully absent, is reported as leftover
             // remnants.
-            string verdictIcon = report.AgentAudit.IsOperating ? "PASS - INSTALLED & OPERATING: " + report.AgentAudit.SummaryMessage : (report.AgentAudit.IsInstalled ? "WARN - INSTALLED BUT IDLE: " + report.AgentAudit.SummaryMessage : (report.AgentAudit.IsCompletelyAbsent ? "FAIL - CONFIRMED ABSENT: No agent files, processes, or tasks found." : "WARN - REMNANTS DETECTED: " + report.AgentAudit.SummaryMessage));
-            Console.WriteLine($"  Audit Verdict:       {verdictIcon}");
+            string verdict = report.AgentAudit.IsOperating ? "PASS - INSTALLED & OPERATING: " + report.AgentAudit.SummaryMessage : (report.AgentAudit.IsInstalled ? "WARN - INSTALLED BUT IDLE: " + report.AgentAudit.SummaryMessage : (report.AgentAudit.IsCompletelyAbsent ? "FAIL - CONFIRMED ABSENT: No agent files, processes, or tasks found." : "WARN - REMNANTS DETECTED: " + report.AgentAudit.SummaryMessage));
+            Console.WriteLine($"  Audit Verdict:       {verdict}");
             Console.WriteLine($"  Running Processes:   {(report.AgentAudit.RunningProcessesFound.Count > 0 ? string.Join(", ", report.AgentAudit.RunningProcessesFound.ToArray()) : "None running")}");
             Console.WriteLine($"  Windows Services:    {(report.AgentAudit.ServicesFound.Count > 0 ? string.Join(", ", report.AgentAudit.ServicesFound.ToArray()) : "None found")}");
             Console.WriteLine($"  Scheduled Tasks:     {report.AgentAudit.ScheduledTasksFound.Count} MTR/Agent tasks detected in Task Scheduler");
@@ -475,8 +475,8 @@ namespace MTRTroubleshooter
                     var cert = ep.CertificateChain[i];
                     // Numbering is one-based for display. With three entries, for example, the
                     // labels are 1. Leaf, 2. Intermediate and 3. Root CA.
-                    string cen = i == 0 ? "1. Leaf (Server)" : (i == ep.CertificateChain.Count - 1 ? $"{i + 1}. Root CA" : $"{i + 1}. Intermediate");
-                    Console.WriteLine($"    [{cen}]");
+                    string tierName = i == 0 ? "1. Leaf (Server)" : (i == ep.CertificateChain.Count - 1 ? $"{i + 1}. Root CA" : $"{i + 1}. Intermediate");
+                    Console.WriteLine($"    [{tierName}]");
                     Console.WriteLine($"      Subject:        {cert.Subject}");
                     Console.WriteLine($"      Issuer:         {cert.Issuer}");
                     Console.WriteLine($"      Valid Dates:    {cert.ValidFrom} to {cert.ValidTo}");
