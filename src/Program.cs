@@ -42,7 +42,7 @@ namespace MTRTroubleshooter
             try
             {
                 // Explicitly enable TLS 1.2, 1.3 flags and fall back if 1.3 is unsupported by .NET Framework version
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)0x3000;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {

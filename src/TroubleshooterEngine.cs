@@ -29,11 +29,10 @@ namespace MTRTroubleshooter
         {
             SelectedCloudEnvironment = string.IsNullOrEmpty(cloudEnv) ? "Commercial" : cloudEnv;
             
-            // TLS 1.2 | TLS 1.3 (12288 keeps this compiling on frameworks without the Tls13 member)
             try
             {
                 // If assigning the combined value throws, only TLS 1.2 is set.
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {
@@ -2031,8 +2030,7 @@ namespace MTRTroubleshooter
                     bool authenticated = false;
                     try
                     {
-                        // TLS 1.2 | TLS 1.3 (12288 keeps this compiling on frameworks without the Tls13 member)
-                        var m365Protocols = SslProtocols.Tls12 | (SslProtocols)12288;
+                        var m365Protocols = SslProtocols.Tls12 | SslProtocols.Tls13;
                         // Revocation checking is off (last argument false), so an unreachable CRL
                         // or OCSP responder does not fail the handshake.
                         sslStream.AuthenticateAsClient(res.Host, null, m365Protocols, false);
