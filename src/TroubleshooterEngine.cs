@@ -98,7 +98,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 0. System & OS
+        #region System & OS
 
         private void CheckSystemAndOS(DiagnosticReport report)
         {
@@ -191,7 +191,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 0.1 Network Infrastructure & Routing
+        #region Network Infrastructure & Routing
 
         private void CheckNetworkInfrastructure(DiagnosticReport report)
         {
@@ -441,7 +441,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 1. Exhaustive Multi-Profile Agent & Tasks Audit
+        #region Exhaustive Multi-Profile Agent & Tasks Audit
 
         private void CheckAgentMultiProfileAudit(DiagnosticReport report)
         {
@@ -1081,7 +1081,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 2. Teams Rooms Console Application (MTR App UI)
+        #region Teams Rooms Console Application (MTR App UI)
 
         private void CheckMtrApp(DiagnosticReport report)
         {
@@ -1172,7 +1172,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 3. TPM 2.0 Hardware Security Check via WMI
+        #region TPM 2.0 Hardware Security Check via WMI
 
         private void CheckTpmHardware(DiagnosticReport report)
         {
@@ -1266,7 +1266,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 4. NTP / Time Synchronization — Multi-Server SNTP v3 UDP 123 and Cloud HTTP Reference
+        #region NTP / Time Synchronization — Multi-Server SNTP v3 UDP 123 and Cloud HTTP Reference
 
         private void CheckNtpAndTimeSync(DiagnosticReport report)
         {
@@ -1587,7 +1587,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 5. Proxy WinHTTP / WinINet Configuration Inspection
+        #region Proxy WinHTTP / WinINet Configuration Inspection
 
         private void CheckProxyConfiguration(DiagnosticReport report)
         {
@@ -1684,7 +1684,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 6. Cloud Endpoints & Deep TLS Handshake Inspection
+        #region Cloud Endpoints & Deep TLS Handshake Inspection
 
         public List<EndpointResult> GetEndpointsForEnvironment(string cloudEnv)
         {
@@ -2204,7 +2204,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 7. Entra ID & Intune MDM Audit
+        #region Entra ID & Intune MDM Audit
 
         private void CheckEntraIdAndMdm(DiagnosticReport report)
         {
@@ -2316,7 +2316,7 @@ namespace MTRTroubleshooter
 
         #endregion
 
-        #region 8. Local Logs & Event Viewer Analysis
+        #region Local Logs & Event Viewer Analysis
 
         private void CheckLogsAndEvents(DiagnosticReport report)
         {
